@@ -424,7 +424,7 @@ namespace EvmeRia
                 return;
             }
 
-            Log("API muvaffaqiyatsiz. CPAY va FISCAL fayllar qoldirildi. 30 sekunddan keyin retry qilinadi.");
+            Log("API muvaffaqiyatsiz. CPAY va FISCAL fayllar qoldirildi. 1 daqiqadan keyin retry qilinadi.");
         }
 
         /// <summary>
