@@ -5,7 +5,6 @@
  * plays the fiscal API and records what it receives. The current directory is process-wide, so
  * the tests run one at a time.
  */
-using EvmeRia;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
