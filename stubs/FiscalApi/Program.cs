@@ -31,20 +31,11 @@ app.MapPost(fiscalApiPath, async (HttpRequest request) =>
         return Results.Json(new { error = "unauthorized" }, statusCode: 401);
     }
 
-    JsonElement body;
-    try
-    {
-        body = JsonDocument.Parse(rawBody).RootElement;
-    }
-    catch (JsonException)
-    {
-        return Results.BadRequest(new { error = "body is not JSON" });
-    }
+    var body = JsonDocument.Parse(rawBody).RootElement;
 
     string? Field(string name)
     {
-        return body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value)
-            && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        return body.TryGetProperty(name, out var value) ? value.GetString() : null;
     }
 
     var orderId = Field("orderId");
