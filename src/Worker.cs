@@ -411,7 +411,7 @@ namespace EvmeRia
             // Blocks this thread until the request finishes. SendRequestAsync reports every
             // failure as false instead of throwing, so this flag is the only branch point. The
             // identifier sent in the body comes from paymentid, not order_id.
-            var success = SendRequestAsync(cpayData.PaymentId!, fiscalData.Url!).GetAwaiter().GetResult();
+            var success = SendRequestAsync(cpayData.PaymentId, fiscalData.Url).GetAwaiter().GetResult();
 
             if (success)
             {
